@@ -25,10 +25,6 @@ namespace FenreRo
             // stay first.
             AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling", false);
             AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
-            if (args.Length != 0)
-            {
-                return 2;
-            }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Dictionary<string, string> choices = null;
@@ -88,6 +84,10 @@ namespace FenreRo
                         MessageBoxIcon.Error);
                     return 1;
                 }
+            }
+            if (args.Length != 0)
+            {
+                return 2;
             }
             Application.Run(new SetupWindow());
             return 0;

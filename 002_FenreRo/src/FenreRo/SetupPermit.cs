@@ -72,8 +72,8 @@ namespace FenreRo
             // there.
             string[] bundled = assembly.GetManifestResourceNames().Where(n => n != "valtaren.update-envelope").ToArray();
             if (bundled.Any(n => !n.StartsWith("valtaren.", StringComparison.Ordinal))) throw new InvalidDataException("setup_resources");
-            UpdateFiles.Fields(resources, bundled.Select(n => n.Substring(4)).ToArray());
-            foreach (string identifier in bundled.Select(n => n.Substring(4)))
+            UpdateFiles.Fields(resources, bundled.Select(n => n.Substring("valtaren.".Length)).ToArray());
+            foreach (string identifier in bundled.Select(n => n.Substring("valtaren.".Length)))
                 if (UpdateFiles.Hash(resources, identifier) != UpdateFiles.Sha(Installation.Payload(identifier))) throw new InvalidDataException("setup_asset_mismatch");
             Manifest inventory = new Manifest();
             // Each entry must meet all of these: not revoked, no standalone UI, exactly the one

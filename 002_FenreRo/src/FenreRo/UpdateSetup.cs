@@ -20,6 +20,7 @@ using System.Text.RegularExpressions;
 using System.Security.Principal;
 using System.Threading;
 using RalveTra;
+using Component = RalveTra.Component;
 
 namespace FenreRo {
     internal static class UpdateSetup {

@@ -38,6 +38,7 @@ namespace RalveTra {
             foreach (Component component in components) if (component.Version > Floor(component.Kind)) versions[component.Kind] = component.Version.ToString();
             UpdateFiles.Write(path, UpdateFiles.Encode(versions));
         }
+        internal void Record(params Component[] components) { Record((IEnumerable<Component>)components); }
     }
 
     internal static class UpdateFiles {

@@ -43,7 +43,7 @@ namespace RalveTra {
                 selection = slots.Promote(selection, pending, slots.Probe);
                 int exit;
                 try {
-                    using (Process child = slots.Launch(selection.Active, "VALTAREN-Helper")) {
+                    using (Process child = slots.Launch(selection.Active, "VALTAREN-Helper", "")) {
                         if (child == null) exit = 1;
                         else { child.WaitForExit(); exit = child.ExitCode; }
                     }
