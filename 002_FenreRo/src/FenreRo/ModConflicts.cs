@@ -255,7 +255,7 @@ namespace FenreRo
         /// </summary>
         static string Relative(string root, string file)
         {
-            var rooted = System.IO.Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            var rooted = System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             var full = System.IO.Path.GetFullPath(file);
             if (!full.StartsWith(rooted, StringComparison.OrdinalIgnoreCase)) throw new SetupError("invalid", null);
             return full.Substring(rooted.Length).Replace('\\', '/');

@@ -43,7 +43,7 @@ internal static bool ProcessRunningIn(string name, string folder) { return Proce
 internal static int[] ProcessesIn(string name, string folder) {
     // The trailing backslash keeps a folder such as "C:\Games\WoT" from matching executables under
     // "C:\Games\WoT2".
-    string root = Path.GetFullPath(folder).TrimEnd('\\') + "\\"; List<int> ids = new List<int>(); Process[] items = Process.GetProcessesByName(name);
+    string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; List<int> ids = new List<int>(); Process[] items = Process.GetProcessesByName(name);
     // Processes whose module path cannot be read, or that exit meanwhile, throw and are skipped,
     // so they are not counted as running in the folder.
     try { foreach (Process p in items) { try { string file = p.MainModule.FileName; if (file != null && file.StartsWith(root, StringComparison.OrdinalIgnoreCase) && !p.HasExited) ids.Add(p.Id); } catch (System.ComponentModel.Win32Exception) {} catch (InvalidOperationException) {} catch (NotSupportedException) {} catch (NullReferenceException) {} } }

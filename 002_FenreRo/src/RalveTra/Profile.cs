@@ -147,7 +147,7 @@ namespace RalveTra
 
         internal static string Sid()
         {
-            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) return identity.User.Value;
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) return Type.GetType("Mono.Runtime") == null ? identity.User.Value : identity.Name;
         }
 
         internal static Trust LoadTrust(Assembly source = null)

@@ -55,8 +55,8 @@ namespace RalveTra {
         private static readonly Regex Device = new Regex(@"\A(CON|PRN|AUX|NUL|COM[0-9¹²³]|LPT[0-9¹²³])(\.|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         internal static string Root(string value) {
-            // Only drive-letter paths are accepted; UNC and relative paths fail.
-            if (string.IsNullOrEmpty(value) || !Regex.IsMatch(value, @"\A[A-Za-z]:[\\/]")) throw new InvalidDataException("local_drive_required");
+            // Only drive-letter paths (absolute paths on Unix) are accepted; UNC and relative paths fail.
+            if (string.IsNullOrEmpty(value) || !Regex.IsMatch(value, Path.DirectorySeparatorChar == '/' ? @"\A/" : @"\A[A-Za-z]:[\\/]")) throw new InvalidDataException("local_drive_required");
             string path = Path.GetFullPath(value).TrimEnd('\\', '/');
             // A length of 2 or less means a bare drive such as C: after trimming.
             if (path.Length <= 2) throw new InvalidDataException("drive_root");
