@@ -1,0 +1,1 @@
+/* Placeholder for the hangar page script of VALTAREN 1.2.1. */

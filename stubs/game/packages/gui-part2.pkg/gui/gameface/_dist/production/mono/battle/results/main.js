@@ -1,0 +1,1 @@
+/* stand-in: stock battle results script */
