@@ -96,6 +96,29 @@ public class UpdaterPass
     }
 
     [Fact]
+    public void ACrosshairsProviderGetsTheMergedHangarPageUntilItGoes()
+    {
+        using (var run = new StandIn())
+        {
+            Profile profile = Install(run);
+            string provider = Mod(run, "crosshairs.wotmod"), page = Path.Combine(run.Game, "res_mods", "2.4.2.1", "gui/gameface/_dist/production/mono/hangar/main/main.html");
+            using (var zip = System.IO.Compression.ZipFile.Open(provider, System.IO.Compression.ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry("meta.xml").Open())) writer.Write("<root><id>crosshairs_api_1.3</id></root>");
+                using (var writer = new StreamWriter(zip.CreateEntry("res/gui/gameface/_dist/production/mono/hangar/main/main.html").Open())) writer.Write("<html><body></body></html>");
+            }
+            Assert.False(Make(profile).Run("automatic", 0));
+            Assert.Contains("valtaren.js", File.ReadAllText(page));
+            string native = UpdateFiles.Sha(File.ReadAllBytes(Mod(run, Native)));
+            File.Delete(provider);
+            Assert.False(Make(profile).Run("automatic", 0));
+            Assert.Equal("RESTART_REQUIRED", Status(profile));
+            Assert.False(File.Exists(page));
+            Assert.NotEqual(native, UpdateFiles.Sha(File.ReadAllBytes(Mod(run, Native))));
+        }
+    }
+
+    [Fact]
     public void PassesThatOnlyReport()
     {
         using (var run = new StandIn())
