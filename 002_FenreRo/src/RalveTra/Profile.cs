@@ -239,7 +239,7 @@ namespace RalveTra
             // disable attempts the delete.
             if (!enable && !UpdateFiles.Has(marker)) return;
             if (enable) UpdateFiles.Write(marker, new byte[] { 1 });
-            dynamic service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
+            dynamic service = Activator.CreateInstance(Type.GetType("Mono.Runtime") == null ? Type.GetTypeFromProgID("Schedule.Service") : Type.GetType("Schedule.Service"));
             service.Connect();
             // The task name embeds the user's SID, so each user on the machine gets a separate
             // task.
