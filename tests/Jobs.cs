@@ -132,21 +132,29 @@ public class Jobs
         }
     }
 
-    // H2: Save writes the dialog's choices to the profile and starts the monitor.
+    // H2: Save writes the dialog's choices to the profile, adds or removes the logon task with the
+    // sign-in box, and starts the monitor.
     [Fact]
     public void SettingsSaveWritesTheProfile()
     {
         using (var run = new StandIn())
         {
             Installed(run, true);
-            int code = WithForms(() => Main(typeof(Helper), "--settings"), form => {
-                form.Controls.OfType<CheckBox>().First(item => item.Text == Helper.Text("automatic")).Checked = false;
-                form.Controls.OfType<CheckBox>().First(item => item.Text == Helper.Text("notify")).Checked = false;
-                form.Controls.OfType<Button>().First(item => item.Text == Helper.Text("save")).PerformClick();
-            });
-            Assert.Equal(0, code);
-            Profile saved = Profile.Read();
-            Assert.False(saved.AutomaticUpdates || saved.Notifications || saved.Logon);
+            foreach (bool logon in new[] { true, false })
+            {
+                int code = WithForms(() => Main(typeof(Helper), "--settings"), form => {
+                    form.Controls.OfType<CheckBox>().First(item => item.Text == Helper.Text("automatic")).Checked = false;
+                    form.Controls.OfType<CheckBox>().First(item => item.Text == Helper.Text("logon")).Checked = logon;
+                    form.Controls.OfType<CheckBox>().First(item => item.Text == Helper.Text("notify")).Checked = false;
+                    form.Controls.OfType<Button>().First(item => item.Text == Helper.Text("save")).PerformClick();
+                });
+                Assert.Equal(0, code);
+                Profile saved = Profile.Read();
+                Assert.False(saved.AutomaticUpdates || saved.Notifications);
+                Assert.Equal(logon, saved.Logon);
+                Assert.Equal(logon, File.Exists(StandIn.Autostart(Profile.Sid())));
+                Assert.Equal(logon, File.Exists(Path.Combine(Profile.Home, "logon-task")));
+            }
             Until(() => Processes(Profile.Binary("VALTAREN-Helper")).Length != 0, 10);
         }
     }

@@ -32,9 +32,11 @@ public class Payload
             string mods = Path.Combine(run.Game, "mods", "2.4.2.1"), configs = Path.Combine(run.Game, "mods", "configs", "valtaren-index");
             string[] placed = new[] { "valtaren.index_1.2.1.wotmod", "valtaren-native-ui_1.2.1.wotmod", "valtaren.bootstrap.wotmod" }.Select(name => Path.Combine(mods, name))
                 .Concat(Installation.LegalDocuments.Select(name => Path.Combine(configs, "legal", name))).Concat(new[] { Path.Combine(configs, "build.json"), Profile.Settings })
-                .Concat(new[] { "VALTAREN-Helper", "VALTAREN-Updater", "VALTAREN-SupportHost" }.Select(Profile.Binary)).ToArray();
-            Assert.Equal(SetupPipeline.Outcome.Installed, SetupPipeline.Install(run.Game, "en", false, false, _ => { }));
+                .Concat(new[] { "VALTAREN-Helper", "VALTAREN-Updater", "VALTAREN-SupportHost" }.Select(Profile.Binary))
+                .Concat(new[] { Path.Combine(Profile.Home, "logon-task"), StandIn.Autostart(Profile.Sid()) }).ToArray();
+            Assert.Equal(SetupPipeline.Outcome.Installed, SetupPipeline.Install(run.Game, "en", false, true, _ => { }));
             Assert.All(placed, path => Assert.True(File.Exists(path), path));
+            Assert.Contains("\nExec=mono \"" + Profile.Binary("VALTAREN-SupportHost") + "\"\n", File.ReadAllText(StandIn.Autostart(Profile.Sid())));
             Assert.Equal(Installation.Payload("mod"), File.ReadAllBytes(placed[0]));
             Assert.Contains("\"language\":\"en\"", File.ReadAllText(Path.Combine(configs, "config.json")));
             Assert.True(SetupPipeline.Remove(run.Game, _ => { }));

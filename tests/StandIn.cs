@@ -15,6 +15,13 @@ sealed class StandIn : IDisposable
 
     internal string Game { get { return Path.Combine(Folder, "game"); } }
 
+    // The autostart entry of this user's logon task; the config folder is the user's own (Mono keeps
+    // its key store there, so it outlives every test).
+    internal static string Autostart(string sid)
+    {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "autostart", "VALTAREN Helper " + sid + ".desktop");
+    }
+
     internal StandIn()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
