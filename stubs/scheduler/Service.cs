@@ -5,7 +5,6 @@
  * "<task name>.desktop" in $XDG_CONFIG_HOME/autostart (~/.config/autostart) that runs the task's
  * action with mono in its working directory, so the program starts when the user signs in.
  */
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -31,19 +30,21 @@ namespace Schedule
 
         public void DeleteTask(string name, int flags)
         {
+            string entry = Entry(name);
             // 0x80070002 (file not found) is what the scheduler reports for a missing task.
-            if (!File.Exists(Entry(name))) throw new COMException("The task does not exist: " + name, unchecked((int) 0x80070002));
-            File.Delete(Entry(name));
+            if (!File.Exists(entry)) throw new COMException("The task does not exist: " + name, unchecked((int) 0x80070002));
+            File.Delete(entry);
         }
 
         public void RegisterTaskDefinition(string name, TaskDefinition definition, int flags, string user, string password, int logonType, string sddl)
         {
-            ExecAction action = definition.Actions.Items[0];
+            ExecAction action = definition.Actions.Created;
+            string entry = Entry(name);
             // Exec quoting of the desktop entry format: the path in double quotes with ", `, $ and
             // \ escaped, then \ escaped again as a string value, and % doubled.
             string program = Regex.Replace(action.Path, @"[""`$\\]", @"\$0").Replace(@"\", @"\\").Replace("%", "%%");
-            Directory.CreateDirectory(Path.GetDirectoryName(Entry(name)));
-            File.WriteAllText(Entry(name), "[Desktop Entry]\nType=Application\nName=" + name + "\nComment=" + definition.RegistrationInfo.Description +
+            Directory.CreateDirectory(Path.GetDirectoryName(entry));
+            File.WriteAllText(entry, "[Desktop Entry]\nType=Application\nName=" + name + "\nComment=" + definition.RegistrationInfo.Description +
                 "\nExec=mono \"" + program + "\"\nPath=" + action.WorkingDirectory + "\n");
         }
     }
@@ -96,13 +97,9 @@ namespace Schedule
 
     public sealed class ActionCollection
     {
-        public readonly List<ExecAction> Items = new List<ExecAction>();
+        // A desktop entry runs one command, so only the action created is kept.
+        public ExecAction Created;
 
-        public ExecAction Create(int type)
-        {
-            ExecAction action = new ExecAction();
-            Items.Add(action);
-            return action;
-        }
+        public ExecAction Create(int type) { return Created = new ExecAction(); }
     }
 }
