@@ -196,6 +196,10 @@ public class Jobs
             Thread.Sleep(3000);
             Assert.Single(shown);
             Assert.Empty(Directory.GetFiles(Path.Combine(run.Game, "mods", "configs", "ralvetra", "requests")));
+            // A repair request runs the Updater with --repair; it then waits on its question.
+            Request(run, "REQUEST_REPAIR");
+            Until(() => Processes(Profile.Binary("VALTAREN-Updater"), "--repair\0").Length == 1, 30);
+            Process.GetProcessById(Processes(Profile.Binary("VALTAREN-Updater"), "--repair\0")[0]).Kill();
             File.Delete(Profile.Settings);
             File.WriteAllText(Path.Combine(run.Game, "update_data"), "");
             Assert.True(monitor.Join(30000));

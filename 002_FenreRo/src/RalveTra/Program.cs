@@ -113,6 +113,7 @@ namespace RalveTra {
                 Process updater = null;
                 bool requestScan = false;
                 bool manualRequested = false;
+                bool repairRequested = false;
                 try {
                     while (true) {
                         Profile latest = Profile.Read();
@@ -127,7 +128,7 @@ namespace RalveTra {
                         foreach (string type in ReadRequests(profile)) {
                             if (type == "SET_AUTO_ON" || type == "SET_AUTO_OFF") { profile = SetAutomatic(profile, type == "SET_AUTO_ON"); requestScan = true; }
                             else if (type == "CHECK") requestScan = true;
-                            else if (now >= nextManualCheck) { nextManualCheck = now.AddMinutes(1); manualRequested = true; }
+                            else if (now >= nextManualCheck) { nextManualCheck = now.AddMinutes(1); manualRequested = true; repairRequested = type == "REQUEST_REPAIR"; }
                         }
                         // A change in the client's game key or block reason, or in the automatic
                         // setting, forces a new updater run; on the first pass clientKey is null,
@@ -156,9 +157,10 @@ namespace RalveTra {
                         }
                         bool dueNow = updater == null && (manualRequested || requestScan || now >= nextAutomaticCheck);
                         if (dueNow) {
-                            // A manual request runs the updater with --request; a scan, a wake or
-                            // an expired timer runs it with --automatic.
-                            updater = Profile.Start("VALTAREN-Updater", manualRequested ? "--request" : "--automatic");
+                            // A manual request runs the updater with --request, or --repair for a
+                            // repair request; a scan, a wake or an expired timer runs it with
+                            // --automatic.
+                            updater = Profile.Start("VALTAREN-Updater", manualRequested ? (repairRequested ? "--repair" : "--request") : "--automatic");
                             requestScan = manualRequested = false;
                             nextAutomaticCheck = now.AddSeconds(30);
                         }
