@@ -395,11 +395,18 @@ namespace RalveTra {
                 if (window.ShowDialog() != DialogResult.OK) return 0;
                 // The profile is checked again after the dialog, since it may have changed while
                 // the dialog was open.
-                Profile current = profile.RequireCurrent(false);
-                // The scheduler is called only when the sign-in setting actually changed.
-                if (current.Logon != logon.Checked) Profile.Scheduler(logon.Checked);
-                Profile updated = new Profile(current.Root, notify.Checked, logon.Checked, automatic.Checked);
-                updated.Save();
+                // The profile mutex that SetAutomatic takes serialises this read-modify-write with
+                // the monitor's.
+                using (Mutex profileLock = new Mutex(false, "Local\\VALTAREN.Profile." + Profile.Scope)) {
+                    if (!UpdateFiles.Enter(profileLock, 2000)) throw new IOException("settings_busy");
+                    try {
+                        Profile current = profile.RequireCurrent(false);
+                        // The scheduler is called only when the sign-in setting actually changed.
+                        if (current.Logon != logon.Checked) Profile.Scheduler(logon.Checked);
+                        Profile updated = new Profile(current.Root, notify.Checked, logon.Checked, automatic.Checked);
+                        updated.Save();
+                    } finally { profileLock.ReleaseMutex(); }
+                }
                 // Starting the helper without the settings flag brings up a monitor if none runs;
                 // if one holds the mutex, the new process exits with 0 at once.
                 using (Profile.Start("VALTAREN-Helper", "")) { }
