@@ -466,6 +466,8 @@ namespace FenreRo
             SuspendLayout();
             choosing = false;
             page.Visible = false;
+            // The choices are disposed, not only removed, so their window handles go with them.
+            foreach (Control control in page.Controls.Cast<Control>().ToArray()) control.Dispose();
             page.Controls.Clear();
             conflictList = null;
             xvmChoice = null;
