@@ -215,7 +215,7 @@ namespace FenreRo {
       // A folder that fails the game check yields an empty report instead of an exception.
       if (GameDiscovery.Check(root, false) != null) return new ModConflicts.Report();
       var full = Path.GetFullPath(root).TrimEnd('\\');
-      const string version = "2.4.2.1";
+      const string version = GameDiscovery.Version;
       return ScanConflicts(full, version, new[] { Payload("mod"), Payload("native") },
         new[] { MainPackage, NativePackage }, null);
     }
@@ -251,14 +251,14 @@ namespace FenreRo {
       EnsureGameClosed(root);
       progress("checking");
       var stock = VerifyClientResources(root);
-      var mods = Path.Combine("mods", "2.4.2.1");
-      var screens = Path.Combine("res_mods", "2.4.2.1");
+      var mods = Path.Combine("mods", GameDiscovery.Version);
+      var screens = Path.Combine("res_mods", GameDiscovery.Version);
       var plan = new List<FileChange>();
-      var report = ScanConflicts(root, "2.4.2.1", new[] { Payload("mod"), Payload("native") },
+      var report = ScanConflicts(root, GameDiscovery.Version, new[] { Payload("mod"), Payload("native") },
         new[] { MainPackage, NativePackage }, null);
       var resolution = ModConflicts.Resolve(report, choices);
       var ignore = resolution.Ignore;
-      var hangarPlan = CheckHangar(root, "2.4.2.1", stock, null, ignore);
+      var hangarPlan = CheckHangar(root, GameDiscovery.Version, stock, null, ignore);
       var hangarPage = hangarPlan.Page;
 
       var state = ReadState(root);
@@ -292,7 +292,7 @@ namespace FenreRo {
       var config = ActiveConfig(root);
       var configExists = File.Exists(config);
       var configObject = ReadConfig(configExists ? File.ReadAllText(config) : Utf8.GetString(Payload("config")));
-      var configChanged = XvmSelection.SetValtarenConfig(configObject, XvmSelection.Apply(root, "2.4.2.1", choices, plan));
+      var configChanged = XvmSelection.SetValtarenConfig(configObject, XvmSelection.Apply(root, GameDiscovery.Version, choices, plan));
       object existingLanguage;
       // The config is rewritten only when the selection changed it, the file did not exist yet, or
       // the stored language differs; otherwise the existing file stays untouched.
@@ -348,9 +348,9 @@ namespace FenreRo {
         if (item.Choice == "valtaren" && !recorded.Contains(item.Key + "|" + item.Sha256) &&
             File.Exists(SafePath(root, item.To))) decisions.Add(item);
       }
-      var ledger = SafePath(root, @"mods\configs\valtaren-index\mod-conflicts.json");
+      var ledger = SafePath(root, ModConflicts.File);
       // An empty decision list deletes the ledger instead of writing an empty one.
-      if (decisions.Count > 0) plan.Add(new FileChange(ledger, ModConflicts.Encode("2.4.2.1", decisions)));
+      if (decisions.Count > 0) plan.Add(new FileChange(ledger, ModConflicts.Encode(GameDiscovery.Version, decisions)));
       else if (File.Exists(ledger)) plan.Add(new FileChange(ledger, null));
     }
 
@@ -361,12 +361,12 @@ namespace FenreRo {
     private static Receipt Uninstall(string root, Action<string> progress, bool deferred) {
       EnsureGameClosed(root);
       progress("checking");
-      var mods = Path.Combine("mods", "2.4.2.1");
+      var mods = Path.Combine("mods", GameDiscovery.Version);
       var plan = new List<FileChange>();
       var own = new HashSet<string>(ModConflicts.OwnPackages(SafePath(root, mods),
         new[] { MainPackage, NativePackage }), StringComparer.OrdinalIgnoreCase);
       foreach (var package in own) plan.Add(new FileChange(package, null));
-      var loose = SafePath(root, Path.Combine("res_mods", "2.4.2.1", Hangar));
+      var loose = SafePath(root, Path.Combine("res_mods", GameDiscovery.Version, Hangar));
       // The loose page is deleted only if OwnsLoosePage accepts it, comparing against a fresh
       // merge of the current provider. A failed merge leaves only the hash checks.
       if (File.Exists(loose)) {
@@ -378,7 +378,7 @@ namespace FenreRo {
         if (OwnsLoosePage(File.ReadAllBytes(loose), integrated, ReadState(root))) plan.Add(new FileChange(loose, null));
       }
       var unresolved = new List<ModConflicts.Decision>();
-      var ids = ModConflicts.PackageIds(root, "2.4.2.1");
+      var ids = ModConflicts.PackageIds(root, GameDiscovery.Version);
       var restored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       // A backup is restored only when it still has the recorded hash and its target is empty or
       // held by a package being removed. The target must not be restored already, and no installed
@@ -406,8 +406,8 @@ namespace FenreRo {
         // run.
         if (item.Id.Length > 0) ids.Add(item.Id);
       }
-      var ledger = SafePath(root, @"mods\configs\valtaren-index\mod-conflicts.json");
-      if (unresolved.Count > 0) plan.Add(new FileChange(ledger, ModConflicts.Encode("2.4.2.1", unresolved)));
+      var ledger = SafePath(root, ModConflicts.File);
+      if (unresolved.Count > 0) plan.Add(new FileChange(ledger, ModConflicts.Encode(GameDiscovery.Version, unresolved)));
       else if (File.Exists(ledger)) plan.Add(new FileChange(ledger, null));
       foreach (var document in LegalDocuments) plan.Add(new FileChange(SafePath(root, Path.Combine(LegalFolder, document)), null));
       plan.Add(new FileChange(SafePath(root, State), null));

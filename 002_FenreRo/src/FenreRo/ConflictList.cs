@@ -173,7 +173,7 @@ namespace FenreRo {
                                 conflict.Scripts?Texts.Get(language,"conflictScripts"):"");
                     } else {
                         row.Result.Text=Texts.Get(language,
-                            "conflictValtarenPrecise","mods\\configs\\valtaren-index\\mod-conflicts\\disabled");
+                            "conflictValtarenPrecise",ModConflicts.Disabled);
                     }
                     // Appends why keeping is unavailable, testing Unchecked before Loose.
                     if(!conflict.KeepPossible) row.Result.Text+="\n"+Texts.Get(language,

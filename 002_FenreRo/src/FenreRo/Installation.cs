@@ -170,7 +170,7 @@ namespace FenreRo {
 			// while the user is still choosing a folder.
 			if (GameDiscovery.Check(root, false) != null) return new ModConflicts.Report();
 			var full = Path.GetFullPath(root).TrimEnd('\\');
-			const string version = "2.4.2.1";
+			const string version = GameDiscovery.Version;
 			var payloads = new[] { Payload("mod"), Payload("native") };
 			return ScanConflicts(full, version, payloads, new[] { MainPackage, NativePackage }, null);
 		}
@@ -199,7 +199,7 @@ namespace FenreRo {
 			// The returned resource paths are files that res_mods may not override, except the
 			// hangar page.
 			var stockAssets = VerifyClientResources(root);
-			var version = "2.4.2.1"; var versionDir = Path.Combine("mods", version); var hangar = Path.Combine("res_mods", version);
+			var version = GameDiscovery.Version; var versionDir = Path.Combine("mods", version); var hangar = Path.Combine("res_mods", version);
 			var plan = new List<FileChange>();
 			var detected = ScanConflicts(root, version,
 				new[] { Payload("mod"), Payload("native") }, new[] { MainPackage, NativePackage }, null);
@@ -302,16 +302,16 @@ namespace FenreRo {
 					|| !File.Exists(SafePath(root, item.To))) continue;
 				remaining.Add(item);
 			}
-			var record = SafePath(root, @"mods\configs\valtaren-index\mod-conflicts.json");
+			var record = SafePath(root, ModConflicts.File);
 			// With no decisions left, any existing record is deleted rather than left stale.
-			if (remaining.Count != 0) plan.Add(new FileChange(record, ModConflicts.Encode("2.4.2.1", remaining)));
+			if (remaining.Count != 0) plan.Add(new FileChange(record, ModConflicts.Encode(GameDiscovery.Version, remaining)));
 			else if (File.Exists(record)) plan.Add(new FileChange(record, null));
 		}
 		static Receipt Uninstall(string root, Action<string> progress, bool deferred)
 		{
 			EnsureGameClosed(root);
 			progress("checking");
-			var packagesPath = Path.Combine("mods", "2.4.2.1"); var hangar = Path.Combine("res_mods", "2.4.2.1");
+			var packagesPath = Path.Combine("mods", GameDiscovery.Version); var hangar = Path.Combine("res_mods", GameDiscovery.Version);
 			var plan = new List<FileChange>();
 			// Every own package in the versioned folder is deleted. The set also tells the restore
 			// loop that a target occupied by one of these packages will be free.
@@ -332,7 +332,7 @@ namespace FenreRo {
 				if (OwnsLoosePage(File.ReadAllBytes(hangarFile), integrated, ReadState(root))) plan.Add(new FileChange(hangarFile, null));
 			}
 			var restore = new List<ModConflicts.Decision>();
-			var ledgerIds = ModConflicts.PackageIds(root, "2.4.2.1");
+			var ledgerIds = ModConflicts.PackageIds(root, GameDiscovery.Version);
 			var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			// Moved-aside files go back to their original paths. A decision stays in the record
 			// instead when its kept copy changed, the target is occupied by something other than a
@@ -356,9 +356,9 @@ namespace FenreRo {
 					if (item.Id.Length != 0) ledgerIds.Add(item.Id);
 				}
 			}
-			var record = SafePath(root, @"mods\configs\valtaren-index\mod-conflicts.json");
+			var record = SafePath(root, ModConflicts.File);
 			// Decisions that could not be restored stay on record for a later run.
-			if (restore.Count != 0) plan.Add(new FileChange(record, ModConflicts.Encode("2.4.2.1", restore)));
+			if (restore.Count != 0) plan.Add(new FileChange(record, ModConflicts.Encode(GameDiscovery.Version, restore)));
 			else if (File.Exists(record)) plan.Add(new FileChange(record, null));
 			foreach (var document in LegalDocuments)
 				plan.Add(new FileChange(SafePath(root, Path.Combine(LegalFolder, document)), null));

@@ -186,7 +186,7 @@ namespace FenreRo
             {
                 ClientState state = ClientState.Inspect(root, ClientState.ProcessRunning);
                 SetupLog.Write("Client: " + (state.Game == null ? "unrecognized" : state.Game.Key) + ", block " + (state.Block ?? "none"));
-                string mods = Path.Combine(root, "mods", "2.4.2.1");
+                string mods = Path.Combine(root, "mods", GameDiscovery.Version);
                 if (Directory.Exists(mods))
                     foreach (string path in Directory.GetFiles(mods, "*.wotmod"))
                         SetupLog.Write("  mods/2.4.2.1/" + Path.GetFileName(path) + " " + (UpdateFiles.FileSha(path) ?? "?"));

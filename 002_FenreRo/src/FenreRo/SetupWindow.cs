@@ -401,7 +401,7 @@ namespace FenreRo
             {
                 report = await System.Threading.Tasks.Task.Run(() => Installation.Conflicts(root));
                 if (GameDiscovery.Check(root, false) == null)
-                    xvm = await System.Threading.Tasks.Task.Run(() => XvmSelection.Inspect(root, "2.4.2.1"));
+                    xvm = await System.Threading.Tasks.Task.Run(() => XvmSelection.Inspect(root, GameDiscovery.Version));
             }
             catch (Exception failure)
             {
@@ -527,7 +527,7 @@ namespace FenreRo
                 finished = true;
                 // After removal, the status depends on whether any recorded decision kept valtaren, and
                 // the detail gives the folder holding disabled conflicts.
-                SetStatus(removing ? RemovedStatus(root) : "installed", removing ? @"mods\configs\valtaren-index\mod-conflicts\disabled" : null);
+                SetStatus(removing ? RemovedStatus(root) : "installed", removing ? ModConflicts.Disabled : null);
             }
             catch (Exception failure)
             {

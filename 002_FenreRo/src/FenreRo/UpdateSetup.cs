@@ -365,7 +365,7 @@ namespace FenreRo {
                         // reparse points are skipped.
                         if (!UpdateFiles.GameVersion.IsMatch(version) || (File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0) continue;
                         foreach (KeyValuePair<string, HashSet<string>> item in owned)
-                            if (version != "2.4.2.1" || item.Key == "valtaren.bootstrap.wotmod") {
+                            if (version != GameDiscovery.Version || item.Key == "valtaren.bootstrap.wotmod") {
                                 string path = UpdateFiles.PathIn(mods, version, item.Key);
                                 string current = UpdateFiles.FileSha(path);
                                 if (current != null && item.Value.Contains(current)) removable.Add(path, current);

@@ -176,7 +176,7 @@ namespace RalveTra
   static void AddOverlayHashes(Dictionary<string, HashSet<string>> known,
    IEnumerable<HangarPlan> plans, string receipt)
   {
-   known["valtaren-crosshairs-hangar"] = new HashSet<string>(plans
+   known[Transaction.HangarOverlay] = new HashSet<string>(plans
     .SelectMany(plan => new[] { plan.Existing, plan.Desired })
     .Concat(new[] { receipt })
     .Where(hash => hash != null), StringComparer.Ordinal);
@@ -357,7 +357,7 @@ namespace RalveTra
     if (picked.Any(item => item.Kind == "core")) owner.feed.RememberInstalled(manifest);
     if (appliedOverlay != null)
      UpdateFiles.Write(owner.OverlayReceipt, UpdateFiles.Utf8.GetBytes(appliedOverlay), null);
-    else if (removals.Contains("valtaren-crosshairs-hangar"))
+    else if (removals.Contains(Transaction.HangarOverlay))
      UpdateFiles.SafeDelete(owner.OverlayReceipt); }
    public void RequireCurrent() { owner.profile.RequireCurrent(automatic); }
    public bool KeepEligible(Component item)
