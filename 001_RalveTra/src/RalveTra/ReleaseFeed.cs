@@ -174,11 +174,11 @@ namespace RalveTra {
 		}
 		if (archive != null) { if (verifying != null) verifying(); return Unpack(item, archive); }
 		// The listed size is the read cap for the local feed file.
-		if (trust.LocalFeed) archive = UpdateFiles.Read(UpdateFiles.PathIn(state, "feed", item.Sha + ".zip"), (int)item.Size);
+		if (trust.LocalFeed) archive = UpdateFiles.Read(UpdateFiles.PathIn(state, "feed", item.Sha + ".zip"), item.Size);
 		else {
 			// Interrupted transfers are rethrown as WebException, so callers see one failure type
 			// for network trouble; a failing response is disposed before rethrowing.
-			try { string redirectValidator; archive = Fetch(item.Url, (int)item.Size, null, true, out redirectValidator); }
+			try { string redirectValidator; archive = Fetch(item.Url, item.Size, null, true, out redirectValidator); }
 			catch (WebException ex) { if (ex.Response != null) ex.Response.Dispose(); throw; }
 			catch (IOException ex) { throw new WebException("asset_transfer_interrupted", ex); }
 		}

@@ -106,9 +106,7 @@ namespace FenreRo
             AutoScaleMode = AutoScaleMode.Dpi;
             // The total of 279 makes room for the update, helper and EU consent rows, and the
             // footer below is offset by the same amount (status lands at 290 + 279 = 569).
-            int extra = 0;
-            extra = 109;
-            extra += 170;
+            int extra = 109 + 170;
             ClientSize = new Size(626, 400 + extra);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;

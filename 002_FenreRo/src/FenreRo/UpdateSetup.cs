@@ -100,7 +100,6 @@ namespace FenreRo {
             // This profile, built for the given root, only supplies the state folder whose install
             // history is consulted.
             Profile settings = new Profile(root, true, false, true);
-            Component current = Embedded(manifest, "core");
             Component bootstrap = Embedded(manifest, "bootstrap");
             InstallHistory history = new InstallHistory(settings.State);
             // Both bundled components must be among the entries the manifest marks eligible for
@@ -108,10 +107,10 @@ namespace FenreRo {
             // recorded core floor of 4 rejects a bundled core of version 3, while equal versions
             // pass.
             return manifest.Eligible(trust, state.Game, "bootstrap").Contains(bootstrap) &&
-                manifest.Eligible(trust, state.Game, "core").Contains(current) &&
-                history.Floor("core") <= current.Version &&
+                manifest.Eligible(trust, state.Game, "core").Contains(core) &&
+                history.Floor("core") <= core.Version &&
                 history.Floor("bootstrap") <= bootstrap.Version &&
-                ClientState.StockMatches(root, current);
+                ClientState.StockMatches(root, core);
         }
 
         // Support is installed per user; an elevated run is refused.
