@@ -90,8 +90,8 @@ namespace FenreRo {
     /// exists.
     /// </summary>
     private static string ActiveConfig(string root) {
-      var beta = SafePath(root, AlphaConfig);
-      return File.Exists(beta) ? beta : SafePath(root, Config);
+      var alpha = SafePath(root, AlphaConfig);
+      return File.Exists(alpha) ? alpha : SafePath(root, Config);
     }
 
     /// <summary>
@@ -165,16 +165,16 @@ namespace FenreRo {
       catch (InvalidOperationException) { return; }
       object associated;
       if (!profile.TryGetValue("root", out associated) || !(associated is string)) return;
-      string full;
+      string profileRoot;
       try {
         // Both paths are normalized and stripped of trailing backslashes, so "C:\Game\" and
         // "C:\Game" compare equal, ignoring case.
-        full = Path.GetFullPath((string)associated).TrimEnd('\\');
+        profileRoot = Path.GetFullPath((string)associated).TrimEnd('\\');
       } catch (ArgumentException) { return; }
       catch (NotSupportedException) { return; }
       catch (PathTooLongException) { return; }
-      var full2 = Path.GetFullPath(root).TrimEnd('\\');
-      if (!full.Equals(full2, StringComparison.OrdinalIgnoreCase)) return;
+      var gameRoot = Path.GetFullPath(root).TrimEnd('\\');
+      if (!profileRoot.Equals(gameRoot, StringComparison.OrdinalIgnoreCase)) return;
       // The "automatic_updates" flag takes priority, and "mode" equal to "auto" counts only when
       // that flag is absent; {"automatic_updates": false, "mode": "auto"} does not block.
       var automatic = profile.TryGetValue("automatic_updates", out associated)

@@ -215,16 +215,16 @@ namespace FenreRo
                 if (span.Last != span.First + 1) throw new FormatException();
                 Match link = Link.Match(before[span.First].Value);
                 if (!link.Success || link.Groups[2].Value != section) throw new FormatException();
-                string id = Relative(Folder(entry), link.Groups[1].Value);
+                string file = Relative(Folder(entry), link.Groups[1].Value);
                 // Two sections in one file are refused, since each patch is built from that file's
                 // unpatched text alone.
-                if (!seen.Add(id)) throw new FormatException();
-                string text = Read(root, id, p);
+                if (!seen.Add(file)) throw new FormatException();
+                string text = Read(root, file, p);
                 List<Match> tokens = Tokens(text);
-                // object0.Last is the token after the object's closing brace, matching the end
+                // body.Last is the token after the object's closing brace, matching the end
                 // that Properties expects.
-                Span object0 = Properties(tokens, 0, tokens.Count)[section];
-                Dictionary<string, Span> keys = Properties(tokens, object0.First, object0.Last);
+                Span body = Properties(tokens, 0, tokens.Count)[section];
+                Dictionary<string, Span> keys = Properties(tokens, body.First, body.Last);
                 Dictionary<string, string> edits = new Dictionary<string, string>();
                 if (section == "playersPanel" || section == "markers")
                 {
@@ -255,7 +255,7 @@ namespace FenreRo
                 }
                 // Keyed exactly like p.Files, so Apply can pair each patched file with its
                 // original bytes.
-                p.Patched.Add(Config + id.Replace('/', '\\'), Utf8.GetBytes(text));
+                p.Patched.Add(Config + file.Replace('/', '\\'), Utf8.GetBytes(text));
             }
         }
         /// <summary>

@@ -148,7 +148,7 @@ namespace FenreRo {
             return string.Join(", ",conflict.Features.Select(code => Texts.Get(language,"feature."+code)));
         }
 
-        private void UpdateChoices(object sender,EventArgs event_) {
+        private void UpdateChoices(object sender,EventArgs e) {
             var ready=true;
             foreach(var row in rows) {
                 var conflict=row.Conflict;

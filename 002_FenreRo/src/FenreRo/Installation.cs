@@ -206,14 +206,14 @@ namespace FenreRo {
 			var resolution = ModConflicts.Resolve(detected, choices);
 			// Files in the resolution's Ignore set are exempt from the loose-file checks below and
 			// from the provider search.
-			var embedded = resolution.Ignore;
-			var page = CheckHangar(root, version, stockAssets, null, embedded);
-			var integrated = page.Page;
+			var ignore = resolution.Ignore;
+			var hangarPlan = CheckHangar(root, version, stockAssets, null, ignore);
+			var integrated = hangarPlan.Page;
 			var state = ReadState(root);
 			foreach (var asset in stockAssets)
 			{
 				var file = SafePath(root, Path.Combine(hangar, asset));
-				if (!File.Exists(file) || embedded.Contains(file)) continue;
+				if (!File.Exists(file) || ignore.Contains(file)) continue;
 				if (asset != Hangar) throw new SetupError("conflict", file);
 				if (!OwnsLoosePage(File.ReadAllBytes(file), integrated, state)) throw new SetupError("foreign", file);
 				if (integrated == null) plan.Add(new FileChange(file, null));
@@ -222,7 +222,7 @@ namespace FenreRo {
 			// Recording the hash of the page written now lets a later install or removal recognise
 			// it through OwnsLoosePage.
 			state["hangar_page_sha256"] = integrated == null ? null : Sha256(integrated);
-			state["crosshairs_package"] = page.Provider;
+			state["crosshairs_package"] = hangarPlan.Provider;
 			plan.Add(new FileChange(SafePath(root, State),
 				Utf8.GetBytes(new JavaScriptSerializer().Serialize(state) + "\n")));
 			// Files the scan attributes to this add-on are deleted before the current packages are

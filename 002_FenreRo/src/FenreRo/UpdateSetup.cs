@@ -388,7 +388,7 @@ namespace FenreRo {
                     Clean(UpdateFiles.PathIn(profile.State, "backups"), @"^[0-9a-f]{64}\.bin$");
                     UpdateFiles.SafeDelete(RecoveryOrigin.File(profile.State));
                     UpdateFiles.SafeDelete(UpdateFiles.PathIn(profile.State, "wgc-observation.json"));
-                    foreach (string product in new[] { "transaction.json", "installed-versions.json", "manifest-" + trust.Channel + ".json" }) UpdateFiles.SafeDelete(UpdateFiles.PathIn(profile.State, product));
+                    foreach (string name in new[] { "transaction.json", "installed-versions.json", "manifest-" + trust.Channel + ".json" }) UpdateFiles.SafeDelete(UpdateFiles.PathIn(profile.State, name));
                     // The logon task is turned off before the helper programs are deleted; the
                     // support host is deleted only when present.
                     Profile.Scheduler(false);

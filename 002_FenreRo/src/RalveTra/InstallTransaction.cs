@@ -129,9 +129,9 @@ namespace RalveTra {
             UpdateFiles.Fields(journal, "fingerprint", "changes");
             string fingerprint = UpdateFiles.Text(journal, "fingerprint", 128);
             // Expects three '#'-separated fields with a numeric middle one.
-            string[] fields = fingerprint.Split('#'); int patch;
-            if (fields.Length != 3 || !int.TryParse(fields[1], out patch)) throw new InvalidDataException("invalid_journal_fingerprint");
-            Fingerprint parsed = new Fingerprint(fields[0], patch, fields[2]);
+            string[] fields = fingerprint.Split('#'); int build;
+            if (fields.Length != 3 || !int.TryParse(fields[1], out build)) throw new InvalidDataException("invalid_journal_fingerprint");
+            Fingerprint parsed = new Fingerprint(fields[0], build, fields[2]);
             // A journal from another fingerprint restores nothing, and every listed file is
             // removed.
             bool current = parsed.Key == expected.Game.Key;
@@ -152,10 +152,10 @@ namespace RalveTra {
                 // against Before.
                 byte[] backup = before && original != change.Before ? UpdateFiles.Read(Backup(change.Before), 32 << 20) : null;
                 if (backup != null && UpdateFiles.Sha(backup) != change.Before) throw new InvalidDataException("backup_hash");
-                string bytes = before ? change.Before : null;
+                string goal = before ? change.Before : null;
                 // Queued only when the file differs from its goal; e.g. Before=null, After=X with
                 // the file at X queues a delete.
-                if (bytes != original) { desired.Add(change.Name, backup); opened.Add(change.Name, original); }
+                if (goal != original) { desired.Add(change.Name, backup); opened.Add(change.Name, original); }
             }
             foreach (KeyValuePair<string, byte[]> pair in desired) {
                 Check();

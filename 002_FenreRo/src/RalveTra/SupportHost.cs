@@ -16,8 +16,8 @@ namespace RalveTra {
         private static int Main(string[] args) {
             if (Profile.Elevated()) return 2;
             try {
-                Profile policy = Profile.Read(); if (policy == null) return 0;
-                SupportSlots slots = new SupportSlots(policy, Profile.LoadTrust());
+                Profile profile = Profile.Read(); if (profile == null) return 0;
+                SupportSlots slots = new SupportSlots(profile, Profile.LoadTrust());
                 if (args.Length == 1 && args[0] == "--settings") {
                     string active = slots.ReadSelection().Active;
                     // Disposing the Process does not wait for it, so the helper keeps running on
@@ -30,7 +30,7 @@ namespace RalveTra {
                 // instead of blocking.
                 using (Mutex gate = new Mutex(false, @"Local\VALTAREN.SupportHost." + Profile.Scope))
                     if (!UpdateFiles.Enter(gate)) return 0;
-                    else try { return Monitor(policy, slots); } finally { gate.ReleaseMutex(); }
+                    else try { return Monitor(profile, slots); } finally { gate.ReleaseMutex(); }
             } catch (Exception) { return 1; }
         }
 
