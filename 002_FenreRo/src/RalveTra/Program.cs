@@ -149,7 +149,7 @@ namespace RalveTra {
                                 // With VALTAREN-SupportHost present, a queued support selection, or an
                                 // active one that is not allowed, ends the monitor with exit code
                                 // 4.
-                                if (support.Queued || !support.Allowed(support.ReadSelection().Active)) return 4;
+                                if (support.Queued || !support.Allowed(support.ReadSelection().Active)) return SupportSlots.Restart;
                             }
                             // The notice is read only after an updater exits, so status.json
                             // reflects the run that just finished.

@@ -51,7 +51,7 @@ namespace RalveTra {
                 if (Profile.Read() == null) return 0;
                 // Exit 4 relaunches the same slot, and it rolls back only if Allowed now rejects
                 // that slot.
-                if (exit == 4) {
+                if (exit == SupportSlots.Restart) {
                     if (!slots.Allowed(selection.Active)) selection = slots.Rollback(selection);
                     continue;
                 }
